@@ -50,7 +50,7 @@ namespace PalroSelector
 		private int broadcastTimeout = 3000;
 		public    int palroPort = 50070;
 		private int selectorPort = 50071;
-		private string broadcastAddr = "255.255.255.255";
+		public    string broadcastAddr = "255.255.255.255";
 		private string broadcastMsg = "REQ HOSTNAME2";
 		private string checkauthMsg = "REQ CHECKAUTH";
 		private string authMsg = "REQ REQUESTAUTH ";

@@ -347,13 +347,6 @@ namespace PalroSelector
 			bool bIsDetectedItemMoreThanOnce = false;
 			m_bAddressAlreadyInUse = false;
 			Socket socket = null;
-				// One send socket serves all addresses of the interface; after it is closed at the
-				// end of the first address, later Bind calls throw and are only logged.
-				socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-				socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-				// ReuseAddress lets the send socket bind a local address whose port may already be
-				// held by another socket.
-				socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress ,1);
 
 				IPInterfaceProperties properties = ni.GetIPProperties();
 
@@ -362,6 +355,12 @@ namespace PalroSelector
 				IPEndPoint ipep = new IPEndPoint(ipad, palroPort);
 				foreach (UnicastIPAddressInformation ip in properties.UnicastAddresses)
 				{
+					// Each address gets its own send socket.
+					socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+					// ReuseAddress lets the send socket bind a local address whose port may already be
+					// held by another socket.
+					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress ,1);
 					IPEndPoint endPoint = new IPEndPoint(ip.Address, palroPort);
 					try
 					{
@@ -508,7 +507,10 @@ namespace PalroSelector
 						break;
 					}
 				}
-			socket.Dispose();
+			if (socket != null)
+			{
+				socket.Dispose();
+			}
 		}
 
 		// パロ検索スレッドを開始
@@ -684,9 +686,7 @@ namespace PalroSelector
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
-			// The loop stops at three tries, so nRetryCount never reaches 5 here and this block
-			// does not run; a silent robot only yields -1.
-			if(nRetryCount == 5)
+			if(nRetryCount == 3)
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
@@ -758,7 +758,7 @@ namespace PalroSelector
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
-			if(nRetryCount == 5)
+			if(nRetryCount == 3)
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
@@ -823,7 +823,7 @@ namespace PalroSelector
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
-			if(nRetryCount == 5)
+			if(nRetryCount == 3)
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
@@ -877,9 +877,9 @@ namespace PalroSelector
                 mainForm.SetIcon(2);
                 Application.DoEvents();
 
-				// Resends the launch command after each failed receive; five non-socket failures
-				// of 3 seconds each, about 15 seconds, end the loop. A reply of any other shape
-				// resends without counting.
+				// Resends the launch command after each failed receive; five failures, receive
+				// timeouts of 3 seconds each, about 15 seconds, end the loop. A reply of any other
+				// shape resends without counting.
 				while (true)
 				{
 					try
@@ -947,7 +947,7 @@ namespace PalroSelector
 							}
 						}
                     }
-                    catch (SocketException e)
+                    catch (SocketException e) when (e.SocketErrorCode != SocketError.TimedOut)
                     {
                         bIsSocketException = true;
                         System.Console.WriteLine("ソケットエラー：" + e.ErrorCode.ToString() + ":" + e.Message);
@@ -1010,12 +1010,11 @@ namespace PalroSelector
 		private void AppWakeupReceive()
 		{
 			bool bLaunchSuccess = false;
-			// Opened outside the try, so a port conflict here throws on the worker thread rather
-			// than being reported.
-			UdpClient receiverUdp = new UdpClient(selectorPort);
+			UdpClient receiverUdp = null;
 			try
 			{
 				// 受け取る側のUdpClient。１分たってもデータが来なければタイムアウトが起きる
+				receiverUdp = new UdpClient(selectorPort);
 				receiverUdp.DontFragment = true;
 				receiverUdp.Client.ReceiveTimeout = 60 * 1000;
 
@@ -1051,7 +1050,10 @@ namespace PalroSelector
 				mainForm.SetErrorStatus();
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
-			receiverUdp.Close();
+			if (receiverUdp != null)
+			{
+				receiverUdp.Close();
+			}
 		}
 
 		// アプリ起動シーケンス 4.0

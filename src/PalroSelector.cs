@@ -516,6 +516,12 @@ namespace PalroSelector
 		// パロ検索スレッドを開始
 		public void SearchPalro()
 		{
+			// A cancelled search may still be waiting out its receive timeout on the reply port;
+			// the new one starts after it, or it would find the port taken.
+			if (palroSearch != null)
+			{
+				palroSearch.Join();
+			}
 			palroSearch = new Thread(SearchPalroTask);
 			palroSearch.IsBackground = true;
 			palroSearch.Start();

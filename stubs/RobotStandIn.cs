@@ -8,6 +8,7 @@
 //   --launch ANSWER       answer to the launcher command: ACK (default), VERSION, BUSY or SILENT
 //   --version VERSION     version in the launch answer (default 4.0)
 //   --appport PORT        after a launch ACK, send "REQ READY CTRP" from this port until answered
+//                         (default 50080; 0: never)
 //   --hold                hold port 50071 as another searching program would
 using System;
 using System.Collections.Generic;
@@ -24,7 +25,7 @@ class RobotStandIn
 	static string requestAuth = "AUTHOK";
 	static string launch = "ACK";
 	static string version = "4.0";
-	static int appPort;
+	static int appPort = 50080;
 	static List<KeyValuePair<UdpClient, string>> robots = new List<KeyValuePair<UdpClient, string>>();
 
 	static void Main(string[] args)
@@ -39,7 +40,12 @@ class RobotStandIn
 				case "--launch": launch = args[++i]; break;
 				case "--version": version = args[++i]; break;
 				case "--appport": appPort = int.Parse(args[++i]); break;
-				case "--hold": held = new UdpClient(SelectorPort); break;
+				case "--hold":
+					// Not shared, as another program's search holds it (Mono shares ports by default).
+					held = new UdpClient();
+					held.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+					held.Client.Bind(new IPEndPoint(IPAddress.Any, SelectorPort));
+					break;
 				default:
 					string[] fields = args[i].Split(new char[] { ',' }, 2);
 					robots.Add(new KeyValuePair<UdpClient, string>(Bind(IPAddress.Parse(fields[0]), RobotPort), "ACK HOSTNAME2 " + fields[1].Replace(',', ' ')));

@@ -43,6 +43,12 @@ namespace PalroSelector.Tests
 
 		public void Dispose()
 		{
+			// A started application is answered first, so that the selector's start-up listener
+			// lets go of the reply port soon.
+			if (Output.Contains("REQ READY CTRP"))
+			{
+				WaitFor("got \"ACK READY CTRP\"");
+			}
 			process.Kill();
 			process.WaitForExit();
 		}

@@ -46,11 +46,15 @@ namespace Processes
 			}
 
 			List<ProcessPort> owners = new List<ProcessPort>();
+			if (sockets.Count == 0)
+			{
+				return owners;
+			}
 			byte[] target = new byte[256];
 			foreach (string dir in Directory.GetDirectories("/proc"))
 			{
 				int pid;
-				if (sockets.Count == 0 || !int.TryParse(Path.GetFileName(dir), out pid))
+				if (!int.TryParse(Path.GetFileName(dir), out pid))
 				{
 					continue;
 				}

@@ -113,6 +113,14 @@ namespace PalroSelector
 			selectedPalro = null;
 			selectedEP = null;
 			palroInfo = new PalroEntry();
+			ClearList();
+		}
+
+		/// <summary>
+		/// Empties the list for a new search; the buttons wait for its first robot.
+		/// </summary>
+		private void ClearList()
+		{
 			rows.Clear();
 			palroListView.Items.Clear();
 			EnableButtons(false);
@@ -418,9 +426,7 @@ namespace PalroSelector
 
 		private void reSearchButton_Click(object sender, EventArgs e)
 		{
-			rows.Clear();
-			palroListView.Items.Clear();
-			EnableButtons(false);
+			ClearList();
 			SetDescription("", "", "", null);
 			SetIcon(0);
 			parent.SearchPalro();

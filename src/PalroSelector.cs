@@ -113,8 +113,12 @@ namespace PalroSelector
 			palroList = new ArrayList();
 			palroListAddOnly = new ArrayList();
 
-			TextWriterTraceListener myWriter = new TextWriterTraceListener("c:\\garnero\\text.log", "LogFile");
-			Debug.Listeners.Add(myWriter);
+			// One file listener serves every selector.
+			if (Debug.Listeners["LogFile"] == null)
+			{
+				TextWriterTraceListener myWriter = new TextWriterTraceListener("c:\\garnero\\text.log", "LogFile");
+				Debug.Listeners.Add(myWriter);
+			}
 			Debug.AutoFlush = true;
 		}
 
@@ -355,7 +359,11 @@ namespace PalroSelector
 				IPEndPoint ipep = new IPEndPoint(ipad, palroPort);
 				foreach (UnicastIPAddressInformation ip in properties.UnicastAddresses)
 				{
-					// Each address gets its own send socket.
+					// Each address gets its own send socket, once the previous one is let go.
+					if (socket != null)
+					{
+						socket.Dispose();
+					}
 					socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 					// ReuseAddress lets the send socket bind a local address whose port may already be
@@ -470,7 +478,7 @@ namespace PalroSelector
 						{
 							// Address already in use
 							// ポートを使用しているプロセスを確認する
-                            List<ProcessPort> listProcessPort = ProcessPortHelper.GetCurrentProccessPort( palroPort );
+                            List<ProcessPort> listProcessPort = ProcessPortHelper.GetCurrentProccessPort( selectorPort );
                             if( listProcessPort.Count == 0 ){
                                 m_bAddressAlreadyInUse = false;
                             }else{
@@ -540,7 +548,7 @@ namespace PalroSelector
 				if (ni.OperationalStatus == OperationalStatus.Up
 					&& ni.NetworkInterfaceType != NetworkInterfaceType.Loopback
 					&& ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel
-					&& ni.Description.ToLower().IndexOf(niDescript) <= 0)
+					&& ni.Description.ToLower().IndexOf(niDescript) < 0)
 				{
 					LoopInterface(ni);
 				}
@@ -557,7 +565,7 @@ namespace PalroSelector
 					if (ni.OperationalStatus == OperationalStatus.Up
 						&& ni.NetworkInterfaceType != NetworkInterfaceType.Loopback
 						&& ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel
-						&& ni.Description.ToLower().IndexOf(niDescript) <= 0)
+						&& ni.Description.ToLower().IndexOf(niDescript) < 0)
 					{
 						LoopInterface(ni);
 					}
@@ -632,15 +640,17 @@ namespace PalroSelector
 			if(noLauncher && palroSerial == serialNum){
 				return 1;
 			}
+			UdpClient receiverUdp = null;
+			Socket sender = null;
 			try
 			{
 				// 受け取る側のUdpClient。６０秒たってもデータが来なければタイムアウトが起きる
-				UdpClient receiverUdp = new UdpClient(selectorPort);
+				receiverUdp = new UdpClient(selectorPort);
 				receiverUdp.DontFragment = true;
 				receiverUdp.Client.ReceiveTimeout = 60 * 1000;
 
 				// 送信用のソケット
-				Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
+				sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
 				sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress ,1);
 				byte[] sendBytes = Encoding.UTF8.GetBytes(checkauthMsg);
 				IPEndPoint senderEP = new IPEndPoint(IPAddress.Parse(palroIP), palroPort);
@@ -689,6 +699,14 @@ namespace PalroSelector
 			catch (Exception e)
 			{
 				System.Console.WriteLine(e.Message);
+				if (sender != null)
+				{
+					sender.Close();
+				}
+				if (receiverUdp != null)
+				{
+					receiverUdp.Close();
+				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
@@ -711,15 +729,17 @@ namespace PalroSelector
 			if(noLauncher && palroSerial == serialNum){
 				return 1;
 			}
+			UdpClient receiverUdp = null;
+			Socket sender = null;
 			try
 			{
 				// 受け取る側のUdpClient。６０秒たってもデータが来なければタイムアウトが起きる
-				UdpClient receiverUdp = new UdpClient(selectorPort);
+				receiverUdp = new UdpClient(selectorPort);
 				receiverUdp.DontFragment = true;
 				receiverUdp.Client.ReceiveTimeout = 60 * 1000;
 
 				// 送信用のソケット
-				Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
+				sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
 				sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress ,1);
 				// A code containing a space becomes several fields on the robot side.
 				byte[] sendBytes = Encoding.UTF8.GetBytes(authMsg + authCode);
@@ -761,6 +781,14 @@ namespace PalroSelector
 			catch (Exception e)
 			{
 				System.Console.WriteLine(e.Message);
+				if (sender != null)
+				{
+					sender.Close();
+				}
+				if (receiverUdp != null)
+				{
+					receiverUdp.Close();
+				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
@@ -782,15 +810,17 @@ namespace PalroSelector
 			if(noLauncher && palroSerial == serialNum){
 				return 1;
 			}
+			UdpClient receiverUdp = null;
+			Socket sender = null;
 			try
 			{
 				// 受け取る側のUdpClient。３秒たってもデータが来なければタイムアウトが起きる
-				UdpClient receiverUdp = new UdpClient(selectorPort);
+				receiverUdp = new UdpClient(selectorPort);
 				receiverUdp.DontFragment = true;
 				receiverUdp.Client.ReceiveTimeout = 3 * 1000;
 
 				// 送信用のソケット
-				Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
+				sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
 				sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress ,1);
 				byte[] sendBytes = Encoding.UTF8.GetBytes(cancelauthMsg);
 				IPEndPoint senderEP = new IPEndPoint(IPAddress.Parse(palroIP), palroPort);
@@ -826,6 +856,14 @@ namespace PalroSelector
 			catch (Exception e)
 			{
 				System.Console.WriteLine(e.Message);
+				if (sender != null)
+				{
+					sender.Close();
+				}
+				if (receiverUdp != null)
+				{
+					receiverUdp.Close();
+				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
@@ -864,16 +902,18 @@ namespace PalroSelector
                 return nLaunchResult;
             }
 
+			UdpClient receiverUdp = null;
+			Socket sender = null;
 			try
 			{
 				// 受け取る側のUdpClient。３秒たってもデータが来なければタイムアウトが起きる
-				UdpClient receiverUdp = new UdpClient(selectorPort);
+				receiverUdp = new UdpClient(selectorPort);
 				receiverUdp.DontFragment = true;
 				receiverUdp.Client.ReceiveTimeout = 3 * 1000;
 				bool bIsSocketException = false;
 
 				// 送信用のソケット
-				Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
+				sender = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
 				sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress ,1);
 				byte[] sendBytes = Encoding.UTF8.GetBytes(launcherCmd);
 				IPEndPoint senderEP = new IPEndPoint(IPAddress.Parse(palroIP), palroPort);
@@ -989,6 +1029,14 @@ namespace PalroSelector
 			catch (Exception e)
 			{
 				System.Console.WriteLine("接続時エラー：" + e.Message);
+				if (sender != null)
+				{
+					sender.Close();
+				}
+				if (receiverUdp != null)
+				{
+					receiverUdp.Close();
+				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetFromStyleDirectLaunchEndFailure();
 			}
@@ -1068,11 +1116,12 @@ namespace PalroSelector
 		// レスポンスを送信する
 		private void SendLaunchResult()
 		{
+			UdpClient handleUdpClient = null;
 			try
 			{
 				bool bIsSendReady = true;
 				byte[] sendBytes = Encoding.UTF8.GetBytes("ACK READY CTRP");
-				UdpClient handleUdpClient = new UdpClient(selectorPort);
+				handleUdpClient = new UdpClient(selectorPort);
 				handleUdpClient.DontFragment = true;
 				handleUdpClient.Client.ReceiveTimeout = 5000;
 
@@ -1106,6 +1155,10 @@ namespace PalroSelector
 			catch (Exception e)
 			{
 				System.Console.WriteLine(e.Message);
+				if (handleUdpClient != null)
+				{
+					handleUdpClient.Close();
+				}
 			}
 		}
 

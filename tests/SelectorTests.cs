@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
+using Processes;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -143,6 +144,10 @@ namespace PalroSelector.Tests
 				// Start-up 4.0: the started application's request is answered on its port.
 				Assert.True(robot.WaitFor("127.0.0.2:50080 got \"ACK READY CTRP\""));
 			}
+			// Five seconds after the application's last request, the start-up listener lets go of
+			// the reply port.
+			System.Threading.Thread.Sleep(7000);
+			Assert.Empty(ProcessPortHelper.GetCurrentProccessPort(50071));
 		}
 	
 		[Theory]
@@ -337,7 +342,7 @@ namespace PalroSelector.Tests
 					form => Searched(form) && Line1(form) == selector.notice_addr_use_01 && Click(form, "cancelButton"));
 			}
 			using (UdpClient held = new UdpClient())
-			using (new UdpClient(50070))
+			using (new StandIn())
 			{
 				held.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
 				held.Client.Bind(new IPEndPoint(IPAddress.Any, 50071));

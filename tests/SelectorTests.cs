@@ -342,7 +342,7 @@ namespace PalroSelector.Tests
 					form => Searched(form) && Line1(form) == selector.notice_addr_use_01 && Click(form, "cancelButton"));
 			}
 			using (UdpClient held = new UdpClient())
-			using (new StandIn())
+			using (new UdpClient(50070))
 			{
 				held.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
 				held.Client.Bind(new IPEndPoint(IPAddress.Any, 50071));

@@ -333,7 +333,7 @@ namespace PalroSelector
 					{
 						// Only the literal "GROWN" counts as unrestricted; any other sixth field,
 						// including an empty one, marks the entry restricted.
-						palroEntry.isRestriction = (msgParts[5] != "GROWN" ? true : false);
+						palroEntry.isRestriction = msgParts[5] != "GROWN";
 					}
 					bIsValidData = true;
 				}

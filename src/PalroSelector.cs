@@ -472,9 +472,7 @@ namespace PalroSelector
 					catch (SocketException e)
 					{
 						System.Console.WriteLine(e.ErrorCode.ToString() + ":" + e.Message);
-						// 0x2740 is WSAEADDRINUSE (10048), the Winsock error for an address
-						// already in use.
-						if (e.ErrorCode == 0x2740)
+						if (e.SocketErrorCode == SocketError.AddressAlreadyInUse)
 						{
 							// Address already in use
 							// ポートを使用しているプロセスを確認する

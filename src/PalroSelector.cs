@@ -348,7 +348,7 @@ namespace PalroSelector
 		/// the search is cancelled.
 		/// </summary>
 		private void LoopInterface(NetworkInterface ni) {
-			bool bIsDetectedItemMoreThanOnce = false;
+			bool bIsItemDetected = false;
 			m_bAddressAlreadyInUse = false;
 			Socket socket = null;
 
@@ -439,9 +439,9 @@ namespace PalroSelector
 										{
 											// The buttons are enabled once, on the first robot
 											// found on this interface.
-											if (!bIsDetectedItemMoreThanOnce)
+											if (!bIsItemDetected)
 											{
-												bIsDetectedItemMoreThanOnce = true;
+												bIsItemDetected = true;
 												mainForm.EnableCancelBtn();
 												mainForm.EnableOKBtn();
 												mainForm.EnableUsbBtn();

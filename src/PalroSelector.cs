@@ -537,11 +537,11 @@ namespace PalroSelector
 		private void SearchPalroTask()
 		{
 			// Runs on a background thread, so mainForm calls from here are made off the UI thread.
-			NetworkInterface[] n = NetworkInterface.GetAllNetworkInterfaces();
+			NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
 			palroList.Clear();
 			palroListAddOnly.Clear();
 			loopCancel = false;
-			foreach (NetworkInterface ni in n)
+			foreach (NetworkInterface ni in interfaces)
 			{
 				if (ni.OperationalStatus == OperationalStatus.Up
 					&& ni.NetworkInterfaceType != NetworkInterfaceType.Loopback
@@ -558,7 +558,7 @@ namespace PalroSelector
 			// A second pass over all interfaces is made when nothing was found and the port was
 			// not busy, to catch replies missed the first time.
 			if (!m_bAddressAlreadyInUse && palroList.Count == 0){
-				foreach (NetworkInterface ni in n)
+				foreach (NetworkInterface ni in interfaces)
 				{
 					if (ni.OperationalStatus == OperationalStatus.Up
 						&& ni.NetworkInterfaceType != NetworkInterfaceType.Loopback

@@ -152,7 +152,7 @@ namespace PalroSelector
 
 			this.noLauncher = noLauncher;
 			if(bIsPreset){
-				mainForm.SetFromStyleDirectLaunch();
+				mainForm.SetFormStyleDirectLaunch();
 			}
 			SearchPalro();
 			mainForm.SetParent(this);
@@ -606,7 +606,7 @@ namespace PalroSelector
 				}
 				if(idx == -1){
 					mainForm.SetDescription(notice_lost_01, notice_lost_02, notice_lost_03, null);
-					mainForm.SetFromStyleDirectLaunchEndFailure();
+					mainForm.SetFormStyleDirectLaunchEndFailure();
 				}
 			}
 		}
@@ -676,7 +676,7 @@ namespace PalroSelector
 							}else if(msgParts[2] == "AUTHCANCEL"){
 								nAuthFlag = 3;
 								mainForm.SetDescription(notice_busy_01, notice_busy_02, notice_busy_03, null);
-								mainForm.SetFromStyleDirectLaunchEndFailure();
+								mainForm.SetFormStyleDirectLaunchEndFailure();
 								System.Console.WriteLine("[" + strMsg + "]起動失敗：忙しい");
 							}else{
 								nAuthFlag = 0;
@@ -706,12 +706,12 @@ namespace PalroSelector
 					receiverUdp.Close();
 				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			if(nRetryCount == 3)
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			System.Console.WriteLine("認証有無チェック. ret=" + nAuthFlag);
 			return nAuthFlag;
@@ -788,12 +788,12 @@ namespace PalroSelector
 					receiverUdp.Close();
 				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			if(nRetryCount == 3)
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			System.Console.WriteLine("認証チェック. ret=" + nAuthRet);
 			return nAuthRet;
@@ -863,12 +863,12 @@ namespace PalroSelector
 					receiverUdp.Close();
 				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			if(nRetryCount == 3)
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			return nAuthRet;
 		}
@@ -973,17 +973,17 @@ namespace PalroSelector
                                     //起動不可（古い、使用中、その他）
 									if(msgParts[4] == "VERSION"){
 										mainForm.SetDescription(notice_olds_01, notice_olds_02, notice_olds_03, null);
-										mainForm.SetFromStyleDirectLaunchEndFailure();
+										mainForm.SetFormStyleDirectLaunchEndFailure();
 										System.Console.WriteLine("[" + strMsg + "]起動失敗：古い");
 										break;
 									}else if(msgParts[4] == "BUSY"){
 										mainForm.SetDescription(notice_busy_01, notice_busy_02, notice_busy_03, null);
-										mainForm.SetFromStyleDirectLaunchEndFailure();
+										mainForm.SetFormStyleDirectLaunchEndFailure();
 										System.Console.WriteLine("[" + strMsg + "]起動失敗：忙しい");
 										break;
 									}else{
 										mainForm.SetDescription(notice_busy_01, notice_busy_02, notice_busy_03, null);
-										mainForm.SetFromStyleDirectLaunchEndFailure();
+										mainForm.SetFormStyleDirectLaunchEndFailure();
 										System.Console.WriteLine("[" + strMsg + "]起動失敗：その他（とりあえず忙しいを表示）");
 										break;
 									}
@@ -1036,12 +1036,12 @@ namespace PalroSelector
 					receiverUdp.Close();
 				}
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			if(nRetryCount == 5)
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			return nLaunchResult;
 		}
@@ -1100,7 +1100,7 @@ namespace PalroSelector
 			{
 				mainForm.SetDescription(notice_tout_01, notice_tout_02, notice_tout_03, null);
 				mainForm.SetErrorStatus();
-				mainForm.SetFromStyleDirectLaunchEndFailure();
+				mainForm.SetFormStyleDirectLaunchEndFailure();
 			}
 			if (receiverUdp != null)
 			{

@@ -274,7 +274,7 @@ namespace PalroSelector
 		/// <summary>
 		/// Shows no list: the robot named by its serial number is connected as soon as it is found.
 		/// </summary>
-		public void SetFromStyleDirectLaunch()
+		public void SetFormStyleDirectLaunch()
 		{
 			directLaunch = true;
 			Post(() => palroListView.Visible = addressLabel.Visible = addressTextBox.Visible = usbButton.Visible = reSearchButton.Visible = okButton.Visible = false);
@@ -283,7 +283,7 @@ namespace PalroSelector
 		/// <summary>
 		/// A connection has failed: the buttons work again, Cancel alone in the direct-launch style.
 		/// </summary>
-		public void SetFromStyleDirectLaunchEndFailure()
+		public void SetFormStyleDirectLaunchEndFailure()
 		{
 			Post(() => EnableButtons(true));
 		}
@@ -336,7 +336,7 @@ namespace PalroSelector
 				if (!Answers(ip))
 				{
 					SetDescription(parent.notice_err_ping_01, parent.notice_err_ping_02, parent.notice_err_ping_03, null);
-					SetFromStyleDirectLaunchEndFailure();
+					SetFormStyleDirectLaunchEndFailure();
 					return;
 				}
 				ep = new IPEndPoint(IPAddress.Any, parent.palroPort);
@@ -364,7 +364,7 @@ namespace PalroSelector
 				if (request == 2)
 				{
 					SetDescription(parent.notice_busy_01, parent.notice_busy_02, parent.notice_busy_03, null);
-					SetFromStyleDirectLaunchEndFailure();
+					SetFormStyleDirectLaunchEndFailure();
 				}
 				if (request == -1 || request == 2)
 				{

@@ -476,7 +476,7 @@ namespace PalroSelector
 						{
 							// Address already in use
 							// ポートを使用しているプロセスを確認する
-                            List<ProcessPort> listProcessPort = ProcessPortHelper.GetCurrentProccessPort( selectorPort );
+                            List<ProcessPort> listProcessPort = ProcessPortHelper.GetCurrentProcessPort( selectorPort );
                             if( listProcessPort.Count == 0 ){
                                 m_bAddressAlreadyInUse = false;
                             }else{

@@ -24,7 +24,7 @@ namespace Processes
 		[DllImport("libc", SetLastError = true)]
 		private static extern int readlink(string path, byte[] buf, int bufsiz);
 
-		public static List<ProcessPort> GetCurrentProccessPort(int port)
+		public static List<ProcessPort> GetCurrentProcessPort(int port)
 		{
 			// Table lines: "sl local_address rem_address st ... inode", the address as hex
 			// "ADDR:PORT" and the socket's inode in the tenth field.

@@ -147,7 +147,7 @@ namespace PalroSelector.Tests
 			// Five seconds after the application's last request, the start-up listener lets go of
 			// the reply port.
 			System.Threading.Thread.Sleep(7000);
-			Assert.Empty(ProcessPortHelper.GetCurrentProccessPort(50071));
+			Assert.Empty(ProcessPortHelper.GetCurrentProcessPort(50071));
 		}
 	
 		[Theory]

@@ -943,7 +943,7 @@ namespace PalroSelector
 								string sapieVer = msgParts[3];
 								System.Console.WriteLine("SapieVersion[" + sapieVer + "]");
 
-								if ((msgParts[0] == "ACK"))
+								if (msgParts[0] == "ACK")
 								{
                                     //新しいバージョン
 									if (indifunc != null)
@@ -968,7 +968,7 @@ namespace PalroSelector
 								string sapieVer = msgParts[3];
 								System.Console.WriteLine("SapieVersion[" + sapieVer + "]");
 
-								if ((msgParts[0] == "NAK"))
+								if (msgParts[0] == "NAK")
 								{
                                     //起動不可（古い、使用中、その他）
 									if(msgParts[4] == "VERSION"){
